@@ -58,9 +58,9 @@ namespace FpsSocketClients.Tests
             }
         }
 
-        public LogEvent WaitFor(LogEventLevel level, string text, int seconds = 10)
+        public LogEvent WaitFor(LogEventLevel level, string text)
         {
-            var deadline = DateTime.UtcNow.AddSeconds(seconds);
+            var deadline = DateTime.UtcNow.AddSeconds(10);
             lock (events)
             {
                 while (true)

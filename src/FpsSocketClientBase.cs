@@ -52,7 +52,7 @@ namespace FpsSocketClients
             };
 
             SocketClient.OnAny(OnAny);
-            SocketClient.OffAny(OffAny);
+            SocketClient.OnAny(OffAny);
             SocketClient.OnDisconnected += OnDisconnected;
             SocketClient.OnReconnected += OnReconnected;
             SocketClient.OnReconnectFailed += OnReconnectFailed;

@@ -28,8 +28,6 @@ namespace FpsSocketClients
             SocketServer = socketServer;
             AccessToken = accessToken;
 
-            var jsonSerializer = new NewtonsoftJsonSerializer();
-
             // Reconnect waits start at 1 s and are capped at 5 s, for at most 10 attempts; after
             // the last one OnReconnectFailed reports an error. EIO = 3 selects Engine.IO protocol
             // 3, which the server must speak.
@@ -39,7 +37,7 @@ namespace FpsSocketClients
                 Query = new Dictionary<string, string> { { "access_token", accessToken } },
                 Transport = TransportProtocol.WebSocket,
                 Reconnection = true,
-                ReconnectionDelay = (int)TimeSpan.FromSeconds(1).TotalMilliseconds,
+                ReconnectionDelay = TimeSpan.FromSeconds(1).TotalMilliseconds,
                 ReconnectionDelayMax = (int)TimeSpan.FromSeconds(5).TotalMilliseconds,
                 ConnectionTimeout = TimeSpan.FromSeconds(5),
                 ReconnectionAttempts = 10,
@@ -48,7 +46,7 @@ namespace FpsSocketClients
             {
                 // Newtonsoft serializer, so the JsonProperty names on the models are used on the
                 // wire.
-                JsonSerializer = jsonSerializer
+                JsonSerializer = new NewtonsoftJsonSerializer()
             };
 
             SocketClient.OnAny(OnAny);
